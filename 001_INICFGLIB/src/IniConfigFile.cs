@@ -182,7 +182,7 @@ namespace INICFG_LIB
     public string Directory                 
     {
       get { return Path.GetDirectoryName(m_ConfigFullpath); }
-      set { string path = value; m_ConfigFullpath = Path.GetDirectoryName(m_ConfigFullpath) + "\\" + path; }
+      set { m_ConfigFullpath = Path.Combine(value, Path.GetFileName(m_ConfigFullpath)); }
     }
     
     /// <summary>
@@ -1068,7 +1068,7 @@ namespace INICFG_LIB
       
       theSectionEnd      = FindSection  (theSectionLocation+1, C_Pattern_Non_WhitespaceToken, true);
       if( theSectionEnd < 0 ) theSectionEnd = m_ConfigFileBuffer.Length;
-      theKeyLocation     = FindParameter(theSectionLocation     , theKey, true);
+      theKeyLocation     = FindParameter(theSectionLocation     , theEscapedKey, true);
       // A match found in a later section counts as absent.
       if( theKeyLocation >= theSectionEnd) 
       {
@@ -1244,6 +1244,8 @@ namespace INICFG_LIB
           string before12      = DisplayMaxLength(m_ConfigFileBuffer, theAnchorIndex);
 
           m_ConfigFileBuffer = REX.StringReplace(m_ConfigFileBuffer, theSectionData, theAnchorIndex, theRelativeLength);
+          // A whole line removed lets the next one move up; step back so the walk visits it.
+          if(theSectionDataEnd == 0 ) theAnchorIndex = FindLine(theAnchorIndex - 1, false);
           string after2        = DisplayMaxLength(m_ConfigFileBuffer, theAnchorIndex);
         }
       }
