@@ -255,7 +255,7 @@ namespace Tests
         public void ConfigControl_IsRefreshedOrAddedOnlyWhenAsked()
         {
             Open("kept.ini", "[S]", "A=1");
-            Assert.Equal(Lines("[S]", "A=1").Substring(2), Text("kept.ini"));
+            Assert.Equal("[S]\r\nA=1\r\n", Text("kept.ini"));
             new IniConfigFile(PathOf("kept.ini"), true);
             Assert.Contains("[ConfigControl]", Text("kept.ini"));
 
