@@ -58,8 +58,8 @@ namespace Tests
         }
 
         /// <summary>
-        /// The lines of a stand-in's log, once theCount are there and no more came for half a
-        /// second; a log that never gets them is returned as it stands after ten seconds.
+        /// The lines of a stand-in's log, half a second after theCount are there so that any more
+        /// can land; a log that never gets them is returned as it stands after ten seconds.
         /// </summary>
         public static String[] LogLines(String thePath, int theCount)
         {
