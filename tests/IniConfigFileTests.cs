@@ -3,6 +3,7 @@ using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -71,6 +72,11 @@ namespace Tests
             theFile.SetParameter("S2", "C", "");
             theFile.SetParameter("S3", "Key", "Value", "note", 41);
             Assert.Equal(Lines("[S1]", "A=9", "B=2", "N=5", "", "[S2]", "", "[S3]", "Key=Value\t\t\t\t; note"), Text());
+
+            // A section named in other letters, or named only inside a value, is written to without hanging.
+            IniConfigFile theOther = Open("other.ini", "[S1]", "A=1", "[S2]", "Note=see [S9]");
+            Assert.True(Task.Run(() => { theOther.SetParameter("s1", "B", "2"); theOther.SetParameter("S9", "C", "3"); }).Wait(10000));
+            Assert.Equal(Lines("[S1]", "A=1", "B=2", "[S2]", "Note=see [S9]", "", "[S9]", "C=3"), Text("other.ini"));
         }
 
         [Fact]
@@ -100,6 +106,12 @@ namespace Tests
             theFile.ClearConfigControlSection();
             theFile.Expunge_Multiple_Blank_Lines();
             Assert.Equal(Lines("[S1]", "", "[S2]", "X=9", "", "[ConfigControl]", "", "[S4]", "D=4", "", "[S5]"), Text());
+
+            // A name in other letters finds its section, a header only inside a value ends none, and a missing one is let be.
+            IniConfigFile theOther = Open("other.ini", "[S1]", "A=1", "[S2]", "B=2", "C=see [S1] x");
+            theOther.SetSection("s2", "X=9\r\n");
+            theOther.DeleteSection("S9");
+            Assert.Equal(Lines("[S1]", "A=1", "[S2]", "X=9", ""), Text("other.ini"));
         }
 
         [Fact]

@@ -372,7 +372,8 @@ namespace INICFG_LIB
     /// <summary>
     /// Retries reads that throw. The loop allows Try_Catch_Limit + 1 attempts: with 10 and 400 ms,
     /// that is up to 11 reads and 4.4 s of sleeping. Each failure adds one to
-    /// Try_Catch_Load_Events. If every attempt fails, the buffer keeps its previous value.
+    /// Try_Catch_Load_Events. If every attempt fails, the buffer keeps its previous value, or the
+    /// last error is thrown when there is none yet.
     /// </summary>
     public void LoadBuffer_TryCatch()
     {
@@ -395,6 +396,7 @@ namespace INICFG_LIB
               Thread.Sleep(m_Try_Catch_Sleep_Time);
               count++;
               m_Try_Catch_Load_Events++;
+              if( null == m_ConfigFileBuffer && count > m_Try_Catch_Retry_Limit ) throw;
             }
           }
         }
@@ -440,7 +442,8 @@ namespace INICFG_LIB
           }
           
           m_ConfigFile_LastWriteTime = File.GetLastWriteTime(m_ConfigFullpath);
-          Buffer_Reset();
+          // When every attempt failed, the edits stay dirty and only the counter is released.
+          if( loop ) Buffer_Unlock(); else Buffer_Reset();
           if( false == m_AlwaysSaveBuffer ) m_BufferSaveTimer.Enabled = true;
         }
         else
@@ -648,6 +651,7 @@ namespace INICFG_LIB
     /// </summary>
     public void DeleteSection(string theSectionName)
     {
+      if( FindSection(0, theSectionName, true) < 0 ) return; // No Section Name
       int theSectionEnd    = FindSection   (
                    FindSection(0, theSectionName, true) + 1, 
                    C_Pattern_Non_WhitespaceToken, true);
@@ -1723,7 +1727,8 @@ namespace INICFG_LIB
     }
     
     /// <summary>
-    /// Case-insensitive; theSectionName is used as a regex fragment.
+    /// Case-insensitive; theSectionName is used as a regex fragment. As in FindSection, only a
+    /// header at a line start counts.
     /// </summary>
     public bool SectionExists(string theSectionName)
     {
@@ -1732,7 +1737,7 @@ namespace INICFG_LIB
 
       int  theStart          = 0;
       string thePattern      = String.Format(C_Generator_Section, theSectionName);
-      Regex theRegex         = new Regex (thePattern, RegexOptions.IgnoreCase);
+      Regex theRegex         = new Regex (@"(^|\n)" + thePattern, RegexOptions.IgnoreCase);
       Match theMatch         = theRegex.Match(m_ConfigFileBuffer, theStart);
 
       if(theMatch.Success)  theStatus = true ;
@@ -1967,7 +1972,8 @@ namespace INICFG_LIB
       int   theFoundIndex          = -1               ;
       string theEol                = ""               ;
       int    theInternalIndex      = -1               ;
-      string thePattern            = String.Format(C_Generator_Section, theSectionName);
+      // Section names match in any letter case, as in SectionExists.
+      string thePattern            = "(?i)" + String.Format(C_Generator_Section, theSectionName);
 
       theFoundIndex = theInternalIndex = Find(thePattern, theIndex, theDirection);
       // An index of 0 skips the line-start check. After LoadBuffer the buffer begins with "\r\n",
@@ -1976,7 +1982,7 @@ namespace INICFG_LIB
       while( theInternalIndex > 0)
       {
         theEol = m_ConfigFileBuffer.Substring(theInternalIndex - 1, 1);
-        if(theEol != "\n") { theInternalIndex = Find(thePattern, theInternalIndex + 1, theDirection); }
+        if(theEol != "\n") { theFoundIndex    = theInternalIndex = Find(thePattern, theInternalIndex + 1, theDirection); }
         else               { theFoundIndex    = theInternalIndex;    break                           ; }
       }
       
