@@ -806,7 +806,7 @@ namespace INICFG_LIB
 
       int theLastEntryEnd   = 0;
       int theLastParameter  = 0;
-      int cross             = 0;
+      int theChosenLine     = 0;
 
       string theEscapedSectionName = REX.InsertEscapeSequence(theSectionName, @"$^{[(|)*+?\");
       string thePattern            = string.Format(C_Generator_Section, theEscapedSectionName);
@@ -872,10 +872,10 @@ namespace INICFG_LIB
 
         // Each candidate is clamped so it is no earlier than the last parameter line. The earlier
         // of the two is used, and the text goes at the end of its line.
-        cross               = Math.Min(theCommentStart1, theNonCommentEnd1);
-        string before8      = DisplayMaxLength(m_ConfigFileBuffer, cross);
+        theChosenLine       = Math.Min(theCommentStart1, theNonCommentEnd1);
+        string before8      = DisplayMaxLength(m_ConfigFileBuffer, theChosenLine);
 
-        theNonCommentEnd    = FindLine(cross, true);
+        theNonCommentEnd    = FindLine(theChosenLine, true);
         string before9      = DisplayMaxLength(m_ConfigFileBuffer, theNonCommentEnd);
 
         if( theNonCommentEnd > theEntryEnd ) theInsertIndex = theLastEntryEnd;
@@ -902,10 +902,10 @@ namespace INICFG_LIB
 
         // Takes the later of the last comment line and the last non-comment line, each -1 when it
         // lies before the header. FindLine passes -1 through, which selects theLastEntryEnd.
-        cross               = Math.Max(theCommentStart1, theNonCommentEnd1);
-        string before7      = DisplayMaxLength(m_ConfigFileBuffer, cross);
+        theChosenLine       = Math.Max(theCommentStart1, theNonCommentEnd1);
+        string before7      = DisplayMaxLength(m_ConfigFileBuffer, theChosenLine);
 
-        theNonCommentEnd    = FindLine(cross, true);
+        theNonCommentEnd    = FindLine(theChosenLine, true);
         string before8      = DisplayMaxLength(m_ConfigFileBuffer, theNonCommentEnd);
 
         if( theNonCommentEnd < 0 ) theInsertIndex = theLastEntryEnd;
@@ -1159,8 +1159,8 @@ namespace INICFG_LIB
 
       int theCurrentColumn = theKey.Length + theValue.Length + 2;
 
-      int acreTabs;                             // How Many Tabs Needed?
-      int slimSpaces;                           // How Many Spaces Needed After The Tabs?
+      int theTabs;                              // How Many Tabs Needed?
+      int theSpaces;                            // How Many Spaces Needed After The Tabs?
 
       if( theColumn <= theCurrentColumn )         // Just One Space -- Due To Large Length
       {
@@ -1170,15 +1170,15 @@ namespace INICFG_LIB
       {
         theCommentSpacing = ""  ;
         
-         acreTabs         = (theColumn-1     )/theSpacesPerTab;
+         theTabs          = (theColumn-1     )/theSpacesPerTab;
         int theCurrentTabs= (theCurrentColumn-1)/theSpacesPerTab;
-        acreTabs         -= theCurrentTabs;
-        if(acreTabs > 0) slimSpaces = (theColumn-1)%theSpacesPerTab; else slimSpaces = theColumn-theCurrentColumn;
+        theTabs          -= theCurrentTabs;
+        if(theTabs > 0) theSpaces = (theColumn-1)%theSpacesPerTab; else theSpaces = theColumn-theCurrentColumn;
         
-        for( int tab = 0; tab < acreTabs ; tab++) 
+        for( int tab = 0; tab < theTabs ; tab++) 
           theCommentSpacing = theCommentSpacing + "\t";
 
-        for( int space = 0; space < slimSpaces; space++)
+        for( int space = 0; space < theSpaces; space++)
           theCommentSpacing = theCommentSpacing + " " ;
       } 
 
@@ -2088,8 +2088,8 @@ namespace INICFG_LIB
     /// </summary>
     public static ArrayList GetEntryFields(string theEntry)
     {
-      string[] check          = theEntry.Split(new char[]{';'});
-      string[] fields         = check[0].Split(new char[]{','});
+      string[] theEntryArray  = theEntry.Split(new char[]{';'});
+      string[] fields         = theEntryArray[0].Split(new char[]{','});
       ArrayList  theFieldsArrayList = new ArrayList();
      
       foreach (string field in fields) theFieldsArrayList.Add(field);
