@@ -730,7 +730,7 @@ namespace INICFG_LIB
     {
       int theLastEntryStart = 0;
       int theInsertIndex    = 0;
-      int theCommentStart   = -1;
+      int theNonComment     = -1;
 
       if (FilePos.Bottom != theFilePos)
       {
@@ -744,8 +744,8 @@ namespace INICFG_LIB
         else
         {
           //INSERT: Top | After
-          theCommentStart     = FindNonComment  (0, true);
-          if(theCommentStart >= 0) theInsertIndex = theCommentStart; else theInsertIndex = 0;
+          theNonComment       = FindNonComment  (0, true);
+          if(theNonComment >= 0) theInsertIndex = theNonComment; else theInsertIndex = 0;
           string before       = DisplayMaxLength(m_ConfigFileBuffer, theInsertIndex);
           m_ConfigFileBuffer  = REX.StringInsert(m_ConfigFileBuffer, theString, theInsertIndex);
         }
@@ -757,8 +757,8 @@ namespace INICFG_LIB
       {
         //INSERT: Bottom | Before
         theLastEntryStart   = m_ConfigFileBuffer.Length;
-        theCommentStart     = FindNonComment  (theLastEntryStart, false);
-        if(theCommentStart >= 0) theInsertIndex = FindLine(theCommentStart, true); 
+        theNonComment       = FindNonComment  (theLastEntryStart, false);
+        if(theNonComment >= 0) theInsertIndex = FindLine(theNonComment, true); 
         else                     theInsertIndex = m_ConfigFileBuffer.Length;
         string before2       = DisplayMaxLength(m_ConfigFileBuffer, theInsertIndex);
         m_ConfigFileBuffer  = REX.StringInsert(m_ConfigFileBuffer, theString, theInsertIndex);
@@ -1196,8 +1196,8 @@ namespace INICFG_LIB
       int    theSectionIndex      = 99;
       int    theSectionEnd        =  0;
       int    theAnchorIndex       =  0;
-      int    theSectionDataStart  =  0;
-      int    theSectionDataEnd    =  0;
+      int    theNextLineStart     =  0;
+      int    theMatchPos          =  0;
       int    theRelativeLength    =  0;
       string theSectionData       = "";
       string thePattern           = @"(;.*)\r\n";
@@ -1223,10 +1223,10 @@ namespace INICFG_LIB
 
         if(!(theAnchorIndex < theSectionEnd)) break; // Termination Condition
 
-        theSectionDataStart= Find            ("\r\n", theAnchorIndex , true) + "\r\n".Length;
-        string before5     = DisplayMaxLength(m_ConfigFileBuffer, theSectionDataStart);
+        theNextLineStart   = Find            ("\r\n", theAnchorIndex , true) + "\r\n".Length;
+        string before5     = DisplayMaxLength(m_ConfigFileBuffer, theNextLineStart);
         
-        theRelativeLength  =   theSectionDataStart - theAnchorIndex;
+        theRelativeLength  =   theNextLineStart - theAnchorIndex;
 
         theSectionData     = m_ConfigFileBuffer.Substring(theAnchorIndex, theRelativeLength);
         string before7     = DisplayMaxLength(theSectionData, 0);
@@ -1234,22 +1234,22 @@ namespace INICFG_LIB
         Match m            = Regex.Match(theSectionData, thePattern);
         if(m.Success)
         {
-          theSectionDataEnd  = m.Index;
-          int theNonComments = m.Length;
-          string before8     = DisplayMaxLength(theSectionData, theSectionDataEnd, theNonComments);
+          theMatchPos        = m.Index;
+          int theMatchLen    = m.Length;
+          string before8     = DisplayMaxLength(theSectionData, theMatchPos, theMatchLen);
           
-          int theComments    = m.Groups[1].Index;
+          int theCommentPos  = m.Groups[1].Index;
           int theCommentLen  = m.Groups[1].Length;
-          string before9     = DisplayMaxLength(theSectionData, theComments, theCommentLen);
+          string before9     = DisplayMaxLength(theSectionData, theCommentPos, theCommentLen);
 
-          if(theSectionDataEnd == 0 ) theSectionData = REX.StringRemove(theSectionData, theSectionDataEnd, theNonComments);
-          else                        theSectionData = REX.StringRemove(theSectionData, theComments      , theCommentLen);
+          if(theMatchPos == 0 )       theSectionData = REX.StringRemove(theSectionData, theMatchPos  , theMatchLen);
+          else                        theSectionData = REX.StringRemove(theSectionData, theCommentPos, theCommentLen);
 
           string before12      = DisplayMaxLength(m_ConfigFileBuffer, theAnchorIndex);
 
           m_ConfigFileBuffer = REX.StringReplace(m_ConfigFileBuffer, theSectionData, theAnchorIndex, theRelativeLength);
           // A whole line removed lets the next one move up; step back so the walk visits it.
-          if(theSectionDataEnd == 0 ) theAnchorIndex = FindLine(theAnchorIndex - 1, false);
+          if(theMatchPos == 0 ) theAnchorIndex = FindLine(theAnchorIndex - 1, false);
           string after2        = DisplayMaxLength(m_ConfigFileBuffer, theAnchorIndex);
         }
       }
@@ -1770,7 +1770,7 @@ namespace INICFG_LIB
       bool                  loopEOL                     = true        ;
       ArrayList             theSectionLines             = new ArrayList();
       int                   theBeginSectionIndex        = -1          ;
-      int                   theNonWhitespaceIndex       = -1          ;
+      int                   theSectionEnd               = -1          ;
       int                   indexEOL                    = -1          ;
       int                   sectionLength               = -1          ;
       int                   commentIndex                = -1          ;
@@ -1778,7 +1778,7 @@ namespace INICFG_LIB
       string                theSectionLine              = ""          ;
       string                theSectionIncludingName     = ""          ;
       string                theCurrentLine              = ""          ;
-      string                theCarriageReturnLinefeed   = ""          ;
+      string                theHeaderLine               = ""          ;
       string                theBodyNextLine             = ""          ;
       
       Regex crlf                                        = new Regex (C_Pattern_CRLF, RegexOptions.IgnoreCase);
@@ -1786,11 +1786,11 @@ namespace INICFG_LIB
       theBeginSectionIndex = FindSection(0, theSectionName, true);
       if ( !(theBeginSectionIndex < 0) )
       {
-        theNonWhitespaceIndex = FindSection(theBeginSectionIndex + 1, C_Pattern_Non_WhitespaceToken, true);
-        if (theNonWhitespaceIndex < 0) theNonWhitespaceIndex = m_ConfigFileBuffer.Length;
+        theSectionEnd = FindSection(theBeginSectionIndex + 1, C_Pattern_Non_WhitespaceToken, true);
+        if (theSectionEnd < 0) theSectionEnd = m_ConfigFileBuffer.Length;
         
         theSectionIncludingName =
-          m_ConfigFileBuffer.Substring(theBeginSectionIndex, theNonWhitespaceIndex - theBeginSectionIndex);
+          m_ConfigFileBuffer.Substring(theBeginSectionIndex, theSectionEnd - theBeginSectionIndex);
       }
 
       if (theSectionIncludingName.Length > 0)
@@ -1799,16 +1799,16 @@ namespace INICFG_LIB
         Match m1 = crlf.Match(theSectionIncludingName, indexEOL);
         if(m1.Success)
         {
-          theCarriageReturnLinefeed  = theSectionIncludingName.Substring(indexEOL, m1.Index-indexEOL);
+          theHeaderLine              = theSectionIncludingName.Substring(indexEOL, m1.Index-indexEOL);
           indexEOL                   = m1.Index+m1.Length;
           if(theNameIsIncluded)
           {
             if(!theCommentsAreIncluded)
             {
-              commentIndex                = theCarriageReturnLinefeed.IndexOf(";");
-              if(!(commentIndex < 0)) theCarriageReturnLinefeed = theCarriageReturnLinefeed.Substring(0, commentIndex);
+              commentIndex                = theHeaderLine.IndexOf(";");
+              if(!(commentIndex < 0)) theHeaderLine = theHeaderLine.Substring(0, commentIndex);
             } 
-            theSectionLines.Add(theCarriageReturnLinefeed);
+            theSectionLines.Add(theHeaderLine);
           }
         }
         
@@ -1850,25 +1850,25 @@ namespace INICFG_LIB
     {
       string   theSection          = "";
       int      theBeginSectionIndex= 0 ;
-      int      theNonWhitespaceIndex= 0 ;
+      int      theSectionEnd        = 0 ;
       int      sectionLength       = 0;
       int      theIndexEOL          = 0 ;
       
       theBeginSectionIndex = FindSection(0, theSectionName, true);
       if (theBeginSectionIndex > 0)
       {
-        theNonWhitespaceIndex = FindSection(theBeginSectionIndex + 1, C_Pattern_Non_WhitespaceToken, true);
-        if (theNonWhitespaceIndex < 0) theNonWhitespaceIndex = m_ConfigFileBuffer.Length;
+        theSectionEnd = FindSection(theBeginSectionIndex + 1, C_Pattern_Non_WhitespaceToken, true);
+        if (theSectionEnd < 0) theSectionEnd = m_ConfigFileBuffer.Length;
         
         theIndexEOL= FindLine(theBeginSectionIndex + 1, true);
         if (theNameIsIncluded)
         {
-          sectionLength = theNonWhitespaceIndex - theBeginSectionIndex;
+          sectionLength = theSectionEnd - theBeginSectionIndex;
           theSection        = m_ConfigFileBuffer.Substring(theBeginSectionIndex, sectionLength);
         }
         else
         {
-          sectionLength = theNonWhitespaceIndex - theIndexEOL;
+          sectionLength = theSectionEnd - theIndexEOL;
           theSection        = m_ConfigFileBuffer.Substring(theIndexEOL, sectionLength);
         }
       }
