@@ -191,7 +191,7 @@ namespace INICFG_LIB
     public string Filename                  
     {
       get { return Path.GetFileName     (m_ConfigFullpath); }
-      set { string path = value; m_ConfigFullpath = Path.GetDirectoryName(m_ConfigFullpath) + "\\" + path; }
+      set { m_ConfigFullpath = Path.GetDirectoryName(m_ConfigFullpath) + "\\" + value; }
     }
 
     // Constructors -------------------------------------------------------------------
@@ -657,8 +657,6 @@ namespace INICFG_LIB
                    C_Pattern_Non_WhitespaceToken, true);
       if( theSectionEnd < 0 ) theSectionEnd = m_ConfigFileBuffer.Length;
       
-      int theLength = theSectionEnd - FindSection(0, theSectionName);
-
       m_ConfigFileBuffer  = m_ConfigFileBuffer.Substring(0, FindSection(0, theSectionName) ) + 
                             m_ConfigFileBuffer.Substring(                    theSectionEnd );
       Buffer_Dirty();
@@ -1112,7 +1110,6 @@ namespace INICFG_LIB
         // header, so the new line then goes right after the header.
         int theInsertIndex      = System.Math.Max(theSectionLocation, theSectionNonComment);
         int theEolIndex         = FindLine       (theInsertIndex    , true );
-        int theEmptyLine        = System.Math.Max(theInsertIndex    , theEolIndex);
         m_ConfigFileBuffer      = REX.StringInsert(m_ConfigFileBuffer, theParameter, theEolIndex);
       }
       
@@ -1373,7 +1370,6 @@ namespace INICFG_LIB
 
       int theIndex           = 0;
       int theSection         = 0;
-      int theSectionEnd      = 0;
       string theName         = "";
       string thePattern      = String.Format(@"\[({0})\]", theSectionName);
 
@@ -1428,7 +1424,6 @@ namespace INICFG_LIB
       string[] theImportFileStatus = {""  , ""} ;
       IniConfigFile theImportFile  = new IniConfigFile(theImportFilename, false);
       ArrayList theSectionsMetas   = theImportFile.GetConfigSections(ref theImportSectionNameList, true, true);
-      int    theSectionBeginIndex  = -1;
       int    theSectionEndIndex    = -1;
       Match  theMatch;
 
@@ -1440,7 +1435,6 @@ namespace INICFG_LIB
         theMatch          = Regex.Match(theSectionMeta, @"\[(\S+)\]\r\n");
         if(theMatch.Success)
         {
-          theSectionBeginIndex = theMatch.Index;
           theSectionName       = theMatch.Groups[1].Value;
           theSectionEndIndex   = theMatch.Index + theMatch.Length;
           theSectionContents   = theSectionMeta.Substring(theSectionEndIndex);
@@ -1584,7 +1578,6 @@ namespace INICFG_LIB
     {
       string theSectionEntry = "";
       string thePattern      = string.Format(@"\r\n({0}.*)\r\n", theSectionKey);
-      Regex  theRegex        = new Regex(thePattern);
       Match  theMatch        = Regex.Match(theSectionContents, thePattern);
       if(theMatch.Success)
       {
@@ -1767,17 +1760,12 @@ namespace INICFG_LIB
     /// </summary>
     public ArrayList GetSectionLines (string theSectionName, bool theNameIsIncluded = false, bool theCommentsAreIncluded = true)
     {
-      bool                  loopEOL                     = true        ;
       ArrayList             theSectionLines             = new ArrayList();
       int                   theBeginSectionIndex        = -1          ;
       int                   theSectionEnd               = -1          ;
       int                   indexEOL                    = -1          ;
-      int                   sectionLength               = -1          ;
       int                   commentIndex                = -1          ;
-      int                   commentLength               = -1          ;
-      string                theSectionLine              = ""          ;
       string                theSectionIncludingName     = ""          ;
-      string                theCurrentLine              = ""          ;
       string                theHeaderLine               = ""          ;
       string                theBodyNextLine             = ""          ;
       
