@@ -33,12 +33,12 @@ namespace Tests
         // A buffer as LoadBuffer and the edits leave it: each line between "\r\n"s.
         static String Lines(params String[] theLines) { return "\r\n" + String.Join("\r\n", theLines) + "\r\n"; }
 
-        #region JOBS
+        #region USES
         //*******************************************************************
-        // One test a job
+        // One test for each use of the file
         //*******************************************************************
         [Fact]
-        public void L1_OpenOrCreate()
+        public void OpenOrCreate()
         {
             IniConfigFile theFile = new IniConfigFile(PathOf("new.ini"));
             String theText = Text("new.ini");
@@ -50,7 +50,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L2_ReadValues()
+        public void ReadValues()
         {
             IniConfigFile theFile = Open("my.ini", "[S1]", "Name=Alpha   ; the name", "Size=10", ";Off=1", "Grp1='a'='b'", "Grp2=c=d", "[S2]", "Name=Beta");
             Assert.Equal("Alpha", theFile.GetParameter("S1", "Name"));
@@ -64,7 +64,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L3_WriteValues()
+        public void WriteValues()
         {
             IniConfigFile theFile = Open("my.ini", "[S1]", "A=1", "B=2", "", "[S2]", "C=3");
             theFile.SetParameter("S1", "A", "9");
@@ -80,7 +80,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L4_InspectSections()
+        public void InspectSections()
         {
             IniConfigFile theFile = Open("my.ini", "[S1]", "A=1 ; one", "", "[S2]", "B=2");
             Assert.Equal(new ArrayList { "S1", "S2" }, theFile.GetSectionNames());
@@ -95,7 +95,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L5_EditSections()
+        public void EditSections()
         {
             IniConfigFile theFile = Open("my.ini", "[S1]", "A=1", "[S2]", "B=2", "[S3]", "C=3", "[ConfigControl]", "Created=now", "", "", "", "[S4]", "D=4");
             theFile.CreateEmptySection("S1");
@@ -115,7 +115,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L6_InsertCommentsAndText()
+        public void InsertCommentsAndText()
         {
             String[] theLines = { "; head", "[S]", "; sc", "A=1", "; ac", "B=2", "", "[T]", "C=3", "; tail" };
             Func<Action<IniConfigFile>, String> Insert = (theEdit) => { theEdit(Open("my.ini", theLines)); return Text(); };
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L7_WalkEveryParameter()
+        public void WalkEveryParameter()
         {
             IniConfigFile theFile = Open("my.ini", "[E]", "[S1]", "A=1", "B=2 ; two", "[S2]", "C=3");
             ArrayList theWalk = new ArrayList();
@@ -145,7 +145,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L8_Backup()
+        public void Backup()
         {
             IniConfigFile theFile = Open("my.ini", "[S]", "A=1");
             theFile.Backup();
@@ -158,7 +158,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L9_ExportImportAppend()
+        public void ExportImportAppend()
         {
             IniConfigFile theFile = Open("my.ini", "[S1]", "A=1 ; one", "[S2]", "B=2", "[S3]", "C=3");
             ArrayList theNames = new ArrayList { "S1", "S3" };
@@ -178,7 +178,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L10_Edit_OpensTheChosenEditorOrNotepad()
+        public void Edit_OpensTheChosenEditorOrNotepad()
         {
             Environment.SetEnvironmentVariable("PATH", Ui.StubsDirectory() + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             IniConfigFile theFile = Open("my.ini", "[Options]", "Editor=notepad");
@@ -194,7 +194,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L11_Delete()
+        public void Delete()
         {
             IniConfigFile theFile = Open("my.ini", "[S]", "A=1");
             Open("other.ini", "[S]");
@@ -206,7 +206,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L12_SavingAndReloading()
+        public void SavingAndReloading()
         {
             IniConfigFile theFile = Open("my.ini", "[S]", "A=1");
             theFile.SetParameter("S", "A", "2");
@@ -223,7 +223,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L13_EntryHelpers()
+        public void EntryHelpers()
         {
             String theEntry = "key=v1 v2 ; note";
             Assert.Equal(new ArrayList { "key", "v1", "v2", " note" }, IniConfigFile.Get_Entry_Fields(ref theEntry));
@@ -241,7 +241,7 @@ namespace Tests
         }
 
         [Fact]
-        public void L14_FindMethods()
+        public void FindMethods()
         {
             IniConfigFile theFile = Open("my.ini", "[S]", "; c", "A=1");
             Assert.Equal(Lines("[S]", "; c", "A=1"), theFile.Buffer);
@@ -256,11 +256,11 @@ namespace Tests
             Assert.Equal(2, theFile.Find("\\[", 17, false));
             Assert.Equal(-1, theFile.Find("A", -1));
         }
-        #endregion // JOBS
+        #endregion // USES
 
         #region RULES
         //*******************************************************************
-        // Rules and error paths that the jobs rest on
+        // Rules and error paths that those uses rest on
         //*******************************************************************
         [Fact]
         public void ConfigControl_IsRefreshedOrAddedOnlyWhenAsked()

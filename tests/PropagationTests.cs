@@ -65,7 +65,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P1_FirstStart_CreatesConfigAndCloses()
+        public void FirstStart_CreatesConfigAndCloses()
         {
             File.Delete(theConfigPath);
             Ui.Run(() => Application.Run(new Propagation()));
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P2_WebPages_OpenInTheFirstBrowserThatStarts()
+        public void WebPages_OpenInTheFirstBrowserThatStarts()
         {
             String[] thePages = RunProp(2, "[Browsers]", @"Missing=C:\Program Files\Missing\browser.exe", ";Commented=" + theBrowser + "_commented", "Stub=" + theBrowser,
                                            "[WebPages]", "One=http://127.0.0.1/one.html", ";Skip=http://127.0.0.1/skip.html", "Two=http://127.0.0.1/two.html");
@@ -84,7 +84,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P3_Ionograms_OpenTheStationPageAndItsNewestIonogram()
+        public void Ionograms_OpenTheStationPageAndItsNewestIonogram()
         {
             String theURL;
             using (HttpListener theStation = Station("<table>\r\n<tr><td style=\"w\">00:00</td><td><a href=\"https://ionograms.test/A 0000.png\">a</a></td></tr>\r\n" +
@@ -96,7 +96,7 @@ namespace Tests
         }
 
         [Fact]
-        public void P3_StationWithoutIonogramOrUnreachable_OpensOnlyTheStationPage()
+        public void StationWithoutIonogramOrUnreachable_OpensOnlyTheStationPage()
         {
             String theURL;
             using (HttpListener theStation = Station("<table><tr><td>no ionogram <a href=\"https://ionograms.test/x.png\">x</a></td></tr></table>", out theURL))
