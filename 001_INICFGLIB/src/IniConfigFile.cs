@@ -757,7 +757,7 @@ namespace INICFG_LIB
         theLastEntryStart   = m_ConfigFileBuffer.Length;
         theNonComment       = FindNonComment  (theLastEntryStart, false);
         if(theNonComment >= 0) theInsertIndex = FindLine(theNonComment, true); 
-        else                     theInsertIndex = m_ConfigFileBuffer.Length;
+        else                   theInsertIndex = m_ConfigFileBuffer.Length;
         string before2       = DisplayMaxLength(m_ConfigFileBuffer, theInsertIndex);
         m_ConfigFileBuffer  = REX.StringInsert(m_ConfigFileBuffer, theString, theInsertIndex);
       }
